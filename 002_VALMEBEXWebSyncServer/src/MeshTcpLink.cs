@@ -1,0 +1,8 @@
+namespace VALMEBEX.WebSync.Server
+{
+    internal class MeshTcpLink
+    {
+        public MeshTcpServer Server { get; set; }
+        public MeshTcpClient Client { get; set; }
+    }
+}
