@@ -4,6 +4,7 @@ using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.Threading;
 using VALMEBEX.Server;
+using Logger = VALMEBEX.Server.Logger;
 using System.Collections.Concurrent;
 using VALMEBEX.WebSync.Server.Configuration;
 

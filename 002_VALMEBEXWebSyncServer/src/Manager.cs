@@ -42,11 +42,11 @@ namespace VALMEBEX.WebSync.Server
     }
 
     internal delegate void CacheMethodsCallback(MethodInfo methodInfo);
-    internal static void CacheMethods(CacheMethodsCallback callback)
+    internal static void CacheMethods(Config config, string[] assemblyNames, CacheMethodsCallback callback)
     {
       var assemblies = AppDomain.CurrentDomain.GetAssemblies();
 
-      var scanLevel = Config.Current.Server.GetTargetedScan();
+      var scanLevel = config.Server.GetTargetedScan();
 
       foreach (var assembly in assemblies)
       {
@@ -72,7 +72,7 @@ namespace VALMEBEX.WebSync.Server
         else
         {
           if (scanLevel == TargetedScan.On_and_AutoOff
-            && !MightContainWebSyncMethods(assembly))
+            && !MightContainWebSyncMethods(assembly) && Array.IndexOf(assemblyNames, assembly.GetName().Name) < 0)
               continue;
 
           try
@@ -119,12 +119,12 @@ namespace VALMEBEX.WebSync.Server
     }
 
     internal delegate void RegisterMethodCallback<T>(T attribute, MethodInfo methodInfo);
-    internal static bool RegisterMethod<TAttribute, TArgs>(MethodInfo methodInfo, string methodTypeDisplay, RegisterMethodCallback<TAttribute> callback)
+    internal static bool RegisterMethod<TAttribute, TArgs>(MethodInfo methodInfo, string methodTypeDisplay, bool inherit, RegisterMethodCallback<TAttribute> callback)
     {
       TAttribute[] attributes = null;
       try
       {
-        attributes = methodInfo.GetCustomAttributes(typeof(TAttribute), false) as TAttribute[];
+        attributes = methodInfo.GetCustomAttributes(typeof(TAttribute), inherit) as TAttribute[];
       }
       catch (Exception ex)
       {
@@ -176,6 +176,33 @@ namespace VALMEBEX.WebSync.Server
         return removed > 0;
       }
       return false;
+    }
+
+    /// <summary>
+    /// Configures log4net from the &lt;log4net&gt; section of web.config, when there is one.
+    /// </summary>
+    internal static void InitializeLogging(Config config)
+    {
+      if (System.Configuration.ConfigurationManager.GetSection("log4net") != null)
+        log4net.Config.XmlConfigurator.Configure();
+    }
+
+    /// <summary>
+    /// Finds a type by its full name in the loaded assemblies; null when none has it.
+    /// </summary>
+    internal static Type LoadType(string typeName, out Assembly assembly)
+    {
+      foreach (var candidate in AppDomain.CurrentDomain.GetAssemblies())
+      {
+        var type = candidate.GetType(typeName, false);
+        if (type != null)
+        {
+          assembly = candidate;
+          return type;
+        }
+      }
+      assembly = null;
+      return null;
     }
 
     public static bool RequestHandlerExists(bool defaultToTrue = false)

@@ -90,7 +90,7 @@ namespace VALMEBEX.WebSync.Server
 		/// <returns>The JSON string.</returns>
 		public static string ToJson(MeshMessage mesh)
 		{
-			return Serializer.SerializeObject<MeshMessage>(mesh, Serialize);
+			return VALMEBEX.Serializer.SerializeObject<MeshMessage>(mesh, Serialize);
 		}
 		/// <summary>
 		/// Serializes the given object into a JSON object.
@@ -102,13 +102,13 @@ namespace VALMEBEX.WebSync.Server
 			// Fields at their default value are left out, and the reader keeps the default, so
 			// Guid.Empty, zero and null travel the same way as an absent field.
 			if (obj.ClientId != Guid.Empty)
-				jsonObject["clientId"] = Serializer.SerializeGuid(obj.ClientId);
+				jsonObject["clientId"] = VALMEBEX.Serializer.SerializeGuid(obj.ClientId);
 
 			if (obj.ClientIds != null)
-				jsonObject["clientIds"] = Serializer.SerializeGuidArray(obj.ClientIds);
+				jsonObject["clientIds"] = VALMEBEX.Serializer.SerializeGuidArray(obj.ClientIds);
 
 			if (obj.DomainKey != Guid.Empty)
-				jsonObject["domainKey"] = Serializer.SerializeGuid(obj.DomainKey);
+				jsonObject["domainKey"] = VALMEBEX.Serializer.SerializeGuid(obj.DomainKey);
 
 			if (obj.Client != null)
 				jsonObject["client"] = ClientReference.ToJson(obj.Client);
@@ -117,10 +117,10 @@ namespace VALMEBEX.WebSync.Server
 				jsonObject["clients"] = ClientReference.ToJsonMultiple(obj.Clients);
 
 			if (obj.ClientCount != 0)
-				jsonObject["clientCount"] = Serializer.SerializeInteger(obj.ClientCount);
+				jsonObject["clientCount"] = VALMEBEX.Serializer.SerializeInteger(obj.ClientCount);
 
 			if (obj.Channel != null)
-				jsonObject["channel"] = Serializer.SerializeString(obj.Channel);
+				jsonObject["channel"] = VALMEBEX.Serializer.SerializeString(obj.Channel);
 
 			if (obj.Record != null)
 				jsonObject["record"] = Record.ToJson(obj.Record);
@@ -130,14 +130,14 @@ namespace VALMEBEX.WebSync.Server
 
 			// False is never written, and a receiver gets false from the unset property.
 			if (obj.Successful)
-				jsonObject["successful"] = Serializer.SerializeBoolean(obj.Successful);
+				jsonObject["successful"] = VALMEBEX.Serializer.SerializeBoolean(obj.Successful);
 
 			if (obj.Error != null)
-				jsonObject["error"] = Serializer.SerializeString(obj.Error);
+				jsonObject["error"] = VALMEBEX.Serializer.SerializeString(obj.Error);
 
 			// Type is always written, as its integer value, so renumbering MeshMessageType members
 			// breaks exchange between nodes that disagree on the numbering.
-			jsonObject["type"] = Serializer.SerializeInteger((int)obj.Type);
+			jsonObject["type"] = VALMEBEX.Serializer.SerializeInteger((int)obj.Type);
 		}
 
 		#endregion
@@ -152,7 +152,7 @@ namespace VALMEBEX.WebSync.Server
 		{
 			// Create builds the empty instance, and Deserialize is called for each field name with
 			// its raw JSON value.
-			return Serializer.DeserializeObject<MeshMessage>(meshJson, Create, Deserialize);
+			return VALMEBEX.Serializer.DeserializeObject<MeshMessage>(meshJson, Create, Deserialize);
 		}
 		/// <summary>
 		/// Creates an instance of the object.
@@ -179,13 +179,13 @@ namespace VALMEBEX.WebSync.Server
 				case "clientId":
 					// Reading Value throws when the deserializer yields no value, rather than
 					// leaving Guid.Empty.
-					obj.ClientId = Serializer.DeserializeGuid(valueJson).Value;
+					obj.ClientId = VALMEBEX.Serializer.DeserializeGuid(valueJson).Value;
 					break;
 				case "clientIds":
-					obj.ClientIds = Serializer.DeserializeGuidArray(valueJson);
+					obj.ClientIds = VALMEBEX.Serializer.DeserializeGuidArray(valueJson);
 					break;
 				case "domainKey":
-					obj.DomainKey = Serializer.DeserializeGuid(valueJson).Value;
+					obj.DomainKey = VALMEBEX.Serializer.DeserializeGuid(valueJson).Value;
 					break;
 				case "client":
 					obj.Client = ClientReference.FromJson(valueJson);
@@ -194,10 +194,10 @@ namespace VALMEBEX.WebSync.Server
 					obj.Clients = ClientReference.FromJsonMultiple(valueJson);
 					break;
 				case "clientCount":
-					obj.ClientCount = Serializer.DeserializeInteger(valueJson).Value;
+					obj.ClientCount = VALMEBEX.Serializer.DeserializeInteger(valueJson).Value;
 					break;
 				case "channel":
-					obj.Channel = Serializer.DeserializeString(valueJson);
+					obj.Channel = VALMEBEX.Serializer.DeserializeString(valueJson);
 					break;
 				case "record":
 					obj.Record = Record.FromJson(valueJson);
@@ -206,15 +206,15 @@ namespace VALMEBEX.WebSync.Server
 					obj.Message = Message.FromJson(valueJson);
 					break;
 				case "successful":
-					obj.Successful = Serializer.DeserializeBoolean(valueJson).Value;
+					obj.Successful = VALMEBEX.Serializer.DeserializeBoolean(valueJson).Value;
 					break;
 				case "error":
-					obj.Error = Serializer.DeserializeString(valueJson);
+					obj.Error = VALMEBEX.Serializer.DeserializeString(valueJson);
 					break;
 				case "type":
 					// The integer is cast without a range check, so a number outside the enum
 					// becomes an undefined MeshMessageType value.
-					obj.Type = (MeshMessageType)Serializer.DeserializeInteger(valueJson).Value;
+					obj.Type = (MeshMessageType)VALMEBEX.Serializer.DeserializeInteger(valueJson).Value;
 					break;
 			}
 		}

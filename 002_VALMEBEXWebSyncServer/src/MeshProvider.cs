@@ -10,6 +10,7 @@ namespace VALMEBEX.WebSync.Server
     using System.Text;
     using System.Threading;
     using VALMEBEX.Server;
+    using Logger = VALMEBEX.Server.Logger;
 
     /// <summary>
     /// Provides a mesh-based approach to sticky push.

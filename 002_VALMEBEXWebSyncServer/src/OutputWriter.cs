@@ -26,7 +26,7 @@ namespace VALMEBEX.WebSync.Server
       }
     }
 
-    private static bool IsCallbackName(string name)
+    internal static bool IsCallbackName(string name)
     {
       return CallbackPattern.IsMatch(name);
     }

@@ -1334,9 +1334,14 @@ namespace VALMEBEX.WebSync.Server
 			}
 			catch (Exception ex)
 			{
-				// An exception here is only logged and the result is returned unfinished, so the
-				// request completes only if the callback had already run.
+				// An exception here is logged, and a request that the callback has not completed yet
+				// is answered with the error reply, so it never hangs.
 				Logger.Log.Error("Could not begin request.", ex);
+				if (!result.IsCompleted)
+				{
+					result.WriteMessages(null, new Message[] { MessageUtility.BuildIISExceptionResponse(ex) });
+					result.SetCompleted(true);
+				}
 			}
 
 			return result;

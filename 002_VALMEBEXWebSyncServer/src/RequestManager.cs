@@ -630,11 +630,11 @@ namespace VALMEBEX.WebSync.Server
 
 			if ( verifyExists )
 			{
-				var response = Authorize( request, domainKey, eventSource, out client );
-				if ( response != null )
+				var authorizeResponse = Authorize( request, domainKey, eventSource, out client );
+				if ( authorizeResponse != null )
 				{
 					args = null;
-					return response;
+					return authorizeResponse;
 				}
 			}
 			else
@@ -1243,7 +1243,7 @@ namespace VALMEBEX.WebSync.Server
 		{
 			// ==== Create a publish delivery from the request
 
-			PublishDelivery publishDelivery = MessageUtility.BuildPublishDelivery(
+			Message publishDelivery = MessageUtility.BuildPublishDelivery(
 				args.Message.Channel,
 				args.Message.DataJson,
 				args.Message.Tag,
@@ -1598,7 +1598,7 @@ namespace VALMEBEX.WebSync.Server
 						}
 					}
 					else
-						VALMEBEX.Log.WarnFormat( "Cannot enforce security on an After event (method {0} in declaring type {1}).", info.MethodInfo.Name, info.MethodInfo.DeclaringType.FullName );
+						Log.WarnFormat( "Cannot enforce security on an After event (method {0} in declaring type {1}).", info.MethodInfo.Name, info.MethodInfo.DeclaringType.FullName );
 				}
 			}
 

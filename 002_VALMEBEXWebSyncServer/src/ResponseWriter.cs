@@ -5,6 +5,7 @@ namespace VALMEBEX.WebSync.Server
     using System.Text;
     using System.Web;
     using VALMEBEX.Server;
+    using Logger = VALMEBEX.Server.Logger;
 
     /// <summary>
     /// Used to write responses and associated headers.

@@ -46,7 +46,7 @@ namespace VALMEBEX.WebSync.Server
 		/// <summary>
 		/// Gets the cache.
 		/// </summary>
-		public override Cache Cache { get { return this.Context.Cache; } }
+		public override System.Web.Caching.Cache Cache { get { return this.Context.Cache; } }
 		/// <summary>
 		/// Gets the client certificate.
 		/// </summary>

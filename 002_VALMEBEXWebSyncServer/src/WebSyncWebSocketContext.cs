@@ -36,7 +36,7 @@ namespace VALMEBEX.WebSync.Server
     {
       get { return this.Context.ApplicationPath; }
     }
-    public override Cache Cache
+    public override System.Web.Caching.Cache Cache
     {
       get { return this.Context.Cache; }
     }

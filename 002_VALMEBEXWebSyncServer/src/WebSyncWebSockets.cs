@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using VALMEBEX.Server;
+using Logger = VALMEBEX.Server.Logger;
 using System.Web.WebSockets;
 
 namespace VALMEBEX.WebSync.Server
@@ -23,6 +24,9 @@ namespace VALMEBEX.WebSync.Server
 
         public static void Enable()
         {
+            // Hosts without ASP.NET WebSocket support (Mono) lack this member; the callback below would fail at every request.
+            if (typeof(HttpContextBase).GetProperty("IsWebSocketRequest") == null)
+                throw new NotSupportedException("This host has no ASP.NET WebSocket support.");
             lock (WebSocketsEnabledLock)
             {
                 if (_WebSocketsEnabled) return;

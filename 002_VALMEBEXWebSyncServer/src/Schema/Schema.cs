@@ -1,0 +1,3 @@
+namespace VALMEBEX.WebSync.Server.Schema
+{
+}
