@@ -8,10 +8,10 @@ namespace LobbyCentral_Online_Server
         /// Runs on each client authentication; returning without rejecting any message lets the
         /// client through.
         /// </summary>
-        [WebSyncEvent(EventType.Authenticate)]
+        [WebSyncEvent(EventType.BeforeConnect)]
 
         public static void Authenticate(object sender, WebSyncEventArgs e){
-            foreach(var msg in e.Messages)
+            foreach(var msg in new[] { e.GetMessage() })
             {
 
             }
