@@ -532,7 +532,8 @@ namespace VALMEBEX.WebSync.Server
         {
             SendMeshIndication(new MeshMessage(MeshMessageType.Notify) { Message = message, DomainKey = domainKey });
 
-            return DistributeMessage(message, domainKey);
+            // The target may be a client of another node, which the indication above has reached.
+            return DistributeMessage(message, domainKey) || GetGlobalClient(message.NotifyClientId.Value, domainKey) != null;
         }
 
         /// <summary>

@@ -102,7 +102,7 @@ namespace VALMEBEX.WebSync.Server
                     Array.Copy(this.Buffer, 0, this.Stream, streamLength, totalBytes);
 
                     MeshPacket packet;
-                    if (MeshPacket.TryFromBytes(this.Stream, out packet))
+                    while (MeshPacket.TryFromBytes(this.Stream, out packet))
                     {
                         Byte[] newStream = new Byte[this.Stream.Length - packet.Length];
                         Array.Copy(this.Stream, packet.Length, newStream, 0, newStream.Length);

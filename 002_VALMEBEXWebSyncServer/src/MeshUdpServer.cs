@@ -29,7 +29,8 @@ namespace VALMEBEX.WebSync.Server
             this.MulticastAddress = multicastAddress;
             this.Socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             this.Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            this.Socket.Bind(new IPEndPoint(this.Address, this.Port));
+            // Bound to any address: on Linux a socket bound to a unicast address receives no multicast datagrams.
+            this.Socket.Bind(new IPEndPoint(IPAddress.Any, this.Port));
 
             //// Use true to enable looping back to this instance
             //// Use false to not loop back to this instance
