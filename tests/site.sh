@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Site-level checks: starts the site with the README's start command, and a copy of it
-# (tests/site) that adds routes, session handlers and a relay handler, then talks to both with curl.
+# (tests/site) that adds routes, session handlers and a relay handler, and one whose provider type
+# does not exist, then talks to them with curl.
 set -uo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 copy=$(mktemp -d)
@@ -39,7 +40,18 @@ relayed=$(post "http://127.0.0.1:18081/Relay.ashx?to=http://127.0.0.1:18080/requ
 check "relay to the other site" "$relayed" '"clientId"'
 check "relay calls OnRequest and OnResponse" "$relayed" '"ext":{"viaRelay":true,"relayed":true}'
 
+kill -TERM "$other"; wait "$other"
+
+# A provider type that does not exist: the site answers the fatal text.
+broken=$(mktemp -d)
+sed 's/providerType="[^"]*"/providerType="LobbyCentral.NoSuchProvider"/' "$root/001_LobbyCentralOnlineServer/web.config" > "$broken/web.config"
+PORT=18082 FCGI_PORT=19002 SITE_DIR=$broken "$root/start.sh" > /tmp/site-broken.log 2>&1 &
+other=$!
+wait_up http://127.0.0.1:18082/request.ashx
+check "unknown provider: GET" "$(curl -s -m 10 http://127.0.0.1:18082/request.ashx)" 'The request handler could not be initialized'
+check "unknown provider: POST" "$(post http://127.0.0.1:18082/request.ashx "$handshake")" '"error":"902::Request handler could not be initialized. Could not locate provider type LobbyCentral.NoSuchProvider."'
+
 kill -TERM "$other" "$main"; wait "$other" "$main"
-rm -rf "$copy"
+rm -rf "$copy" "$broken"
 echo "site: $passed passed, $failed failed"
 [ "$failed" -eq 0 ]

@@ -20,8 +20,8 @@ namespace LobbyCentral.Tests
 
         private static void Trace(WebSyncEventArgs e, string order)
         {
-            if (e.EventType == EventType.BeforeConnect && e.GetExtensionValueJson("trace") != null)
-                Handshakes.Enqueue(order);
+            if (e.GetExtensionValueJson("trace") != null)
+                Handshakes.Enqueue(e.EventType + order);
             ConcurrentQueue<string> events;
             if (e.Client != null && Traced.TryGetValue(e.Client.ClientId, out events))
                 events.Enqueue(e.EventType + (e.Source == EventSource.Client ? "" : ":" + e.Source) + order);

@@ -80,7 +80,7 @@ namespace LobbyCentral.Tests
             var handshake = new Message(MetaChannels.Handshake) { SupportedConnectionTypes = new[] { ConnectionType.LongPolling } };
             handshake.SetExtensionValueJson("trace", "1");
             Site.Post(handshake);
-            Assert.Equal(new[] { "#1", "#2" }, Hooks.Handshakes.Take(2));
+            Assert.Equal(new[] { "BeforeConnect#1", "BeforeConnect#2", "AfterConnect" }, Hooks.Handshakes.Take(3));
 
             client.Subscribe("/trace");
             client.Send(new Message(MetaChannels.Bind) { Record = new Record("k", "1") });
@@ -171,30 +171,24 @@ namespace LobbyCentral.Tests
         [Fact]
         public void ShutdownAnswersHeldConnectsAndStopsTheProvider()
         {
-            var domain = AppDomain.CreateDomain("shutdown", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+            var loaded = RequestHandler.RequestManager;
+            var provider = RequestHandler.LoadProvider(typeof(InProcProvider));
             try
             {
-                domain.DoCallBack(ShutdownCallback);
-                Assert.Equal(MetaChannels.Connect, (string)domain.GetData("connect"));
-                Assert.Null(domain.GetData("client"));
+                RequestHandler.RequestManager = new RequestManager(provider);
+                var client = Site.Handshake();
+                var connect = Task.Run(() => client.Connect());
+                Thread.Sleep(500);
+                var monitor = (System.Web.Hosting.IRegisteredObject)typeof(Provider).GetField("ShutdownMonitor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(provider);
+                monitor.Stop(true);
+                Assert.True(connect.Wait(3000));
+                Assert.Equal(MetaChannels.Connect, connect.Result.Single().BayeuxChannel);
+                Assert.Null(WebSyncServer.GetClient(client.ClientId));
             }
             finally
             {
-                AppDomain.Unload(domain);
+                RequestHandler.RequestManager = loaded;
             }
-        }
-
-        private static void ShutdownCallback()
-        {
-            var client = Site.Handshake();
-            var connect = Task.Run(() => client.Connect());
-            Thread.Sleep(500);
-            var provider = RequestHandler.RequestManager.Provider;
-            var monitor = (System.Web.Hosting.IRegisteredObject)typeof(Provider).GetField("ShutdownMonitor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(provider);
-            monitor.Stop(true);
-            Assert.True(connect.Wait(3000));
-            AppDomain.CurrentDomain.SetData("connect", connect.Result.Single().BayeuxChannel);
-            AppDomain.CurrentDomain.SetData("client", WebSyncServer.GetClient(client.ClientId));
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -20,32 +19,6 @@ namespace LobbyCentral.Tests
             var context = Site.Send("GET", null);
             Assert.Equal("OK", context.Body);
             Assert.Equal("text/html", context.ContentType);
-        }
-
-        [Fact]
-        public void AnUnknownProviderTypeLeavesTheSiteAnsweringTheFatalText()
-        {
-            var config = Path.GetTempFileName();
-            File.WriteAllText(config, "<configuration><configSections><section name=\"websync\" type=\"VALMEBEX.WebSync.Server.Config, VALMEBEX.WebSync.Server\"/></configSections>"
-                + "<websync><server providerType=\"LobbyCentral.NoSuchProvider\"/></websync></configuration>");
-            var domain = AppDomain.CreateDomain("fatal", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
-            try
-            {
-                domain.DoCallBack(FatalCallback);
-                Assert.Contains("could not be initialized", (string)domain.GetData("get"));
-                Assert.Contains("902::Request handler could not be initialized. Could not locate provider type LobbyCentral.NoSuchProvider.", (string)domain.GetData("post"));
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-                File.Delete(config);
-            }
-        }
-
-        private static void FatalCallback()
-        {
-            AppDomain.CurrentDomain.SetData("get", Site.Send("GET", null).Body);
-            AppDomain.CurrentDomain.SetData("post", Site.Send("POST", "[{\"channel\":\"/meta/handshake\"}]").Body);
         }
 
         [Fact]

@@ -63,6 +63,10 @@ namespace LobbyCentral.Tests
             var json = Site.Send("POST", null, contentType: "application/octet-stream", bytes: body, headers: new NameValueCollection { { "X-VALMEBEX-DisableBinary", "true" } });
             Assert.Equal("application/json", json.ContentType);
             Assert.Equal(new byte[] { 1, 2, 3 }, Message.FromJsonMultiple(json.Body).Single().DataBytes);
+
+            request.DisableBinary = true;
+            var disabled = Site.Send("POST", null, contentType: "application/octet-stream", bytes: Message.ToBinaryMultiple(new[] { request }));
+            Assert.Equal("application/json", disabled.ContentType);
         }
     }
 }
