@@ -16,6 +16,11 @@ namespace LobbyCentral.Tests
     /// </summary>
     public class ServerApiTests
     {
+        public ServerApiTests()
+        {
+            Site.Start();
+        }
+
         [Fact]
         public void TheServerApiReachesClientsAndAnswersQueries()
         {

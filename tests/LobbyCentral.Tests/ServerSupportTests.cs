@@ -26,6 +26,11 @@ namespace LobbyCentral.Tests
     /// </summary>
     public class ServerSupportTests
     {
+        public ServerSupportTests()
+        {
+            Site.Start();
+        }
+
         [Fact]
         public void ConfigurationHasItsDefaultsAndValidatesItsValues()
         {

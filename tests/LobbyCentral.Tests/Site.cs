@@ -30,6 +30,11 @@ namespace LobbyCentral.Tests
             typeof(LobbyCentral_Online_Server.WebSync).ToString();
         }
 
+        /// <summary>
+        /// Sets the site up before anything loads the server.
+        /// </summary>
+        public static void Start() { }
+
         public static FakeContext Send(string method, string body, string query = null, NameValueCollection headers = null, string contentType = "application/json", byte[] bytes = null, SessionAccessLevel level = SessionAccessLevel.None)
         {
             var context = new FakeContext(method, bytes ?? (body == null ? new byte[0] : Encoding.UTF8.GetBytes(body)), contentType, query, headers);
@@ -140,7 +145,8 @@ namespace LobbyCentral.Tests
         }
 
         public override string HttpMethod { get { return _Method; } }
-        public override Stream InputStream { get { return _Body; } }
+        public bool Fail { get; set; }
+        public override Stream InputStream { get { if (Fail) throw new IOException("The connection was reset."); return _Body; } }
         public override string ContentType { get { return _ContentType; } set { } }
         public override NameValueCollection QueryString { get { return _Query; } }
         public override NameValueCollection Headers { get { return _Headers; } }

@@ -13,12 +13,28 @@ namespace LobbyCentral.Tests
     /// </summary>
     public class SiteJobTests
     {
+        public SiteJobTests()
+        {
+            Site.Start();
+        }
+
         [Fact]
         public void AGetWithNoBodyAnswersOk()
         {
             var context = Site.Send("GET", null);
             Assert.Equal("OK", context.Body);
             Assert.Equal("text/html", context.ContentType);
+        }
+
+        [Fact]
+        public void ARequestThatFailsBeforeProcessingIsAnsweredWith902()
+        {
+            var context = new FakeContext("POST", new byte[0], "application/json", null, null);
+            ((FakeRequest)context.Request).Fail = true;
+            var done = new ManualResetEvent(false);
+            VALMEBEX.WebSync.Server.RequestHandler.BeginProcessRequestBase(context, result => done.Set(), null, VALMEBEX.Server.SessionAccessLevel.None);
+            Assert.True(done.WaitOne(5000));
+            Assert.Equal("902::The connection was reset.", Message.FromJsonMultiple(context.Body).Single().Error);
         }
 
         [Fact]
