@@ -44,8 +44,8 @@ namespace VALMEBEX.WebSync.Server
         public static MeshAnnounce FromBytes(Byte[] announceBytes)
         {
             Guid serverId = new Guid(BitAssistant.SubArray(announceBytes, 0, 16));
-            IPAddress address = new IPAddress(BitAssistant.SubArray(announceBytes, 16, 4));
-            Int32 tcpPort = BitAssistant.ToIntegerFromShortNetwork(announceBytes, 20);
+            IPAddress address = new IPAddress(BitAssistant.SubArray(announceBytes, 16, announceBytes.Length - 18));
+            Int32 tcpPort = BitAssistant.ToIntegerFromShortNetwork(announceBytes, announceBytes.Length - 2);
 
             return new MeshAnnounce(serverId, address, tcpPort);
         }

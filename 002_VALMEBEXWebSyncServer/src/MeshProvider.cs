@@ -155,7 +155,7 @@ namespace VALMEBEX.WebSync.Server
             }
             else
             {
-                Logger.Log.ErrorFormat("Mesh provider could not bind to TCP port {0}.", string.Join(" or ", TcpPorts.ToList().ConvertAll(x => x.ToString()).ToArray()));
+                throw new Exception(string.Format("Mesh provider could not bind to TCP port {0}.", string.Join(" or ", TcpPorts.ToList().ConvertAll(x => x.ToString()).ToArray())));
             }
 
             try
@@ -165,7 +165,7 @@ namespace VALMEBEX.WebSync.Server
             }
             catch (Exception e)
             {
-                Logger.Log.Error(string.Format("Mesh provider could not bind to UDP port {0}.", UdpPort.ToString()), e);
+                throw new Exception(string.Format("Mesh provider could not bind to UDP port {0}.", UdpPort.ToString()), e);
             }
         }
 
@@ -287,6 +287,7 @@ namespace VALMEBEX.WebSync.Server
             {
                 IEnumerable<T> segment = list.Skip(i * MaximumParallel).Take(MaximumParallel);
                 ManualResetEvent[] resetEvents = new ManualResetEvent[segment.Count()];
+                Exception error = null;
 
                 int j = 0;
                 foreach (T item in segment)
@@ -299,14 +300,33 @@ namespace VALMEBEX.WebSync.Server
                         int itemIndex = (int)args[0];
                         T itemValue = (T)args[1];
 
-                        action(itemValue, itemIndex);
-                        resetEvents[itemIndex].Set();
-                    }, new object[] { j, item });
+                        try
+                        {
+                            action(itemValue, (int)args[2]);
+                        }
+                        catch (Exception ex)
+                        {
+                            error = ex;
+                        }
+                        finally
+                        {
+                            resetEvents[itemIndex].Set();
+                        }
+                    }, new object[] { j, item, i * MaximumParallel + j });
 
                     j++;
                 }
 
                 WaitHandle.WaitAll(resetEvents);
+                foreach (ManualResetEvent resetEvent in resetEvents)
+                {
+                    resetEvent.Close();
+                }
+
+                if (error != null)
+                {
+                    throw new Exception("Mesh provider could not process a mesh server.", error);
+                }
             }
         }
 
@@ -406,9 +426,12 @@ namespace VALMEBEX.WebSync.Server
             foreach (MeshTcpLink link in links.Values)
             {
                 link.Client.Close();
-                link.Server.Close();
-                link.Server.Received -= ProcessTcpServerReceive;
-                link.Server.ReceiveFailed -= ProcessTcpServerReceiveFailed;
+                if (link.Server != null)
+                {
+                    link.Server.Close();
+                    link.Server.Received -= ProcessTcpServerReceive;
+                    link.Server.ReceiveFailed -= ProcessTcpServerReceiveFailed;
+                }
             }
         }
 
@@ -884,6 +907,7 @@ namespace VALMEBEX.WebSync.Server
                 if (TcpLinks.TryGetValue(server.Announce.ServerId, out link))
                 {
                     TcpLinks.Remove(server.Announce.ServerId);
+                    link.Client.Close();
                 }
             }
 

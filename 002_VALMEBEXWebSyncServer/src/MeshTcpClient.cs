@@ -28,29 +28,34 @@ namespace VALMEBEX.WebSync.Server
         public void Close()
         {
             this.Closed = true;
-            this.Socket.Shutdown(SocketShutdown.Both);
+            if (this.Socket.Connected)
+            {
+                this.Socket.Shutdown(SocketShutdown.Both);
+            }
             this.Socket.Close();
         }
 
-        public void Send(Byte[] payload)
+        public Boolean Send(Byte[] payload)
         {
             try
             {
                 this.SendProtected(payload);
+                return true;
             }
             catch (Exception e)
             {
                 if (!this.Closed)
                 {
-                    Log.Error(String.Format("Mesh TCP client could not send to {0}.", this.Socket.RemoteEndPoint.ToString()), e);
+                    Log.Error(String.Format("Mesh TCP client could not send to {0}.", this.RemoteEndpoint.ToString()), e);
                 }
+
+                return false;
             }
         }
 
         public Byte[] SendReceive(Byte[] payload)
         {
-            this.Send(payload);
-            return this.Receive();
+            return this.Send(payload) ? this.Receive() : null;
         }
 
         private Byte[] Receive()
@@ -63,7 +68,7 @@ namespace VALMEBEX.WebSync.Server
             {
                 if (!this.Closed)
                 {
-                    Log.Error(String.Format("Mesh TCP client could not receive response from {0}.", this.Socket.RemoteEndPoint.ToString()), e);
+                    Log.Error(String.Format("Mesh TCP client could not receive response from {0}.", this.RemoteEndpoint.ToString()), e);
                 }
 
                 return null;

@@ -16,7 +16,6 @@ namespace VALMEBEX.WebSync.Server
 
     internal class MeshTcpServer : MeshTcpSocket
     {
-        private Byte[] Stream;
         private volatile Boolean Closed = false;
 
         public MeshAnnounce Announce { get; set; }
@@ -27,7 +26,6 @@ namespace VALMEBEX.WebSync.Server
         public MeshTcpServer(Socket socket) : base()
         {
             this.Socket = socket;
-            this.Stream = new Byte[0];
         }
 
         public void StartReceiving()
@@ -38,7 +36,10 @@ namespace VALMEBEX.WebSync.Server
         public void Close()
         {
             this.Closed = true;
-            this.Socket.Shutdown(SocketShutdown.Both);
+            if (this.Socket.Connected)
+            {
+                this.Socket.Shutdown(SocketShutdown.Both);
+            }
             this.Socket.Close();
         }
 
@@ -114,6 +115,10 @@ namespace VALMEBEX.WebSync.Server
                             received(this, new MeshTcpServerReceiveArgs { Payload = packet.Payload });
                         }
                     }
+                }
+                else
+                {
+                    throw new Exception("Connection was closed by the remote server.");
                 }
 
                 this.BeginReceive();

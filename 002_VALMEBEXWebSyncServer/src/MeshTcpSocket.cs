@@ -8,6 +8,8 @@ namespace VALMEBEX.WebSync.Server
     {
         protected Socket Socket;
         protected Byte[] Buffer;
+        // Bytes read past the last whole packet, kept for the next read.
+        protected Byte[] Stream = new Byte[0];
 
         protected MeshTcpSocket()
         {
@@ -27,21 +29,25 @@ namespace VALMEBEX.WebSync.Server
 
         protected Byte[] ReceiveProtected()
         {
-            Byte[] stream = new Byte[0];
+            Byte[] stream = this.Stream;
 
             Int32 bytesRead;
             Int32 streamLength;
             MeshPacket packet;
-            do
+            while (!MeshPacket.TryFromBytes(stream, out packet))
             {
                 bytesRead = this.Socket.Receive(this.Buffer);
+                if (bytesRead == 0)
+                {
+                    throw new Exception("Connection was closed before a whole packet arrived.");
+                }
 
                 streamLength = stream.Length;
                 Array.Resize<Byte>(ref stream, stream.Length + bytesRead);
                 Array.Copy(this.Buffer, 0, stream, streamLength, bytesRead);
             }
-            while (!MeshPacket.TryFromBytes(stream, out packet));
 
+            this.Stream = BitAssistant.SubArray(stream, packet.Length, stream.Length - packet.Length);
             return packet.Payload;
         }
     }

@@ -47,7 +47,10 @@ namespace VALMEBEX.WebSync.Server
         public void Stop()
         {
             this.Closed = true;
-            this.Socket.Shutdown(SocketShutdown.Both);
+            if (this.Socket.Connected)
+            {
+                this.Socket.Shutdown(SocketShutdown.Both);
+            }
             this.Socket.Close();
         }
 
