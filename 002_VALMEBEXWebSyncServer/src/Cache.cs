@@ -52,8 +52,9 @@ namespace VALMEBEX.WebSync.Server
                 }
             }
 
-            //if the lastActivity is less than the CurrentIdle time then the client has idled out.
-            return lastActivity <= currentIdleTickCountLow;
+            //if the lastActivity is less than the CurrentIdle time then the client has idled out;
+            //the two are compared by their wrapped difference, which holds across the wrap.
+            return currentIdleTickCountLow - lastActivity >= 0;
         }
 
         /// <summary>

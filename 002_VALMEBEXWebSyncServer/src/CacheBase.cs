@@ -271,10 +271,14 @@ namespace VALMEBEX.WebSync.Server {
 				L subscriptionLock;
 				CachedSubscription cachedSubscription = this.Subscriptions.Select(subscription.Channel, domainKey, out subscriptionLock);
 				if(cachedSubscription != null) {
-					// Entries emptied here are updated rather than deleted, so an index entry with
-					// zero clients can remain after removal.
+					// Entries emptied here are deleted rather than updated, as on unsubscribe, so no
+					// index entry with zero clients remains after removal.
 					cachedSubscription.Remove(clientId);
-					this.Subscriptions.Update(subscription.Channel, domainKey, cachedSubscription, subscriptionLock);
+					if(cachedSubscription.GetClientIdCount() > 0) {
+						this.Subscriptions.Update(subscription.Channel, domainKey, cachedSubscription, subscriptionLock);
+					} else {
+						this.Subscriptions.Delete(subscription.Channel, domainKey, cachedSubscription, subscriptionLock);
+					}
 				}
 			}
 			foreach(Record record in client.GetBindings()) {
@@ -283,14 +287,22 @@ namespace VALMEBEX.WebSync.Server {
 				// The value-keyed binding is only visited when the key-only binding exists.
 				if(binding != null) {
 					binding.Remove(clientId);
-					this.Bindings.Update(record.Key, domainKey, binding, bindingLock);
+					if(binding.GetClientIdCount() > 0) {
+						this.Bindings.Update(record.Key, domainKey, binding, bindingLock);
+					} else {
+						this.Bindings.Delete(record.Key, domainKey, binding, bindingLock);
+					}
 					// Bindings With Value
 					L bindingWithValueLock;
 					string json = record.ToJson();
 					CachedBinding bindingWithValue = this.BindingsWithValue.Select(json, domainKey, out bindingWithValueLock);
 					if(bindingWithValue != null) {
 						bindingWithValue.Remove(clientId);
-						this.BindingsWithValue.Update(json, domainKey, bindingWithValue, bindingWithValueLock);
+						if(bindingWithValue.GetClientIdCount() > 0) {
+							this.BindingsWithValue.Update(json, domainKey, bindingWithValue, bindingWithValueLock);
+						} else {
+							this.BindingsWithValue.Delete(json, domainKey, bindingWithValue, bindingWithValueLock);
+						}
 					}
 				}
 			}

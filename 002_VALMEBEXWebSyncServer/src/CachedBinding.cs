@@ -87,8 +87,10 @@ namespace VALMEBEX.WebSync.Server
 		/// <returns></returns>
 		public int GetClientIdCount()
 		{
-			// Reads Count without taking ClientIdsLock.
-			return this.ClientIds.Count;
+			lock (this.ClientIdsLock)
+			{
+				return this.ClientIds.Count;
+			}
 		}
 
 		/// <summary>

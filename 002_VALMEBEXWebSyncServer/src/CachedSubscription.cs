@@ -86,8 +86,10 @@ namespace VALMEBEX.WebSync.Server
 		/// </summary>
 		public int GetClientIdCount()
 		{
-			// Reads Count without taking ClientIdsLock.
-			return this.ClientIds.Count;
+			lock (this.ClientIdsLock)
+			{
+				return this.ClientIds.Count;
+			}
 		}
 
 		/// <summary>

@@ -199,9 +199,8 @@ namespace VALMEBEX.WebSync.Server
 		/// </summary>
 		internal void StartupInternal()
 		{
-			// Startup errors are logged and swallowed, so a failed startup can leave IdleThread or
-			// WaitThreads null; QueueWaitRequest does not check for that and will throw if the
-			// array was never created.
+			// Startup errors are logged and passed on, so a provider that failed to start is never
+			// handed to the request manager with IdleThread or WaitThreads left null.
 			Log.Info("Starting up provider.");
 			try
 			{
@@ -225,6 +224,7 @@ namespace VALMEBEX.WebSync.Server
 			catch (Exception e)
 			{
 				Log.Error("Could not start up provider.", e);
+				throw;
 			}
 		}
 		/// <summary>
@@ -286,9 +286,9 @@ namespace VALMEBEX.WebSync.Server
 				// growing toward overflow. With 4 threads the index goes 0,1,2,3,0.
 				System.Threading.Interlocked.CompareExchange(ref WaitThreadIndex, -1, (WaitThreadCount - 1));
 				// The modulo keeps the index in range even if two threads race past the reset. For
-				// example, a value of 4 with 4 threads maps to 0, and the next reset brings the
-				// counter back down.
-				threadIndex = System.Threading.Interlocked.Increment(ref WaitThreadIndex) % WaitThreadCount;
+				// example, a value of 4 with 4 threads maps to 0. Such a counter is never reset
+				// again and in time wraps to negative, so it is taken as unsigned.
+				threadIndex = (int)((uint)System.Threading.Interlocked.Increment(ref WaitThreadIndex) % (uint)WaitThreadCount);
 			}
 			WaitThreads[threadIndex].QueueRequest(waitRequest);
 		}

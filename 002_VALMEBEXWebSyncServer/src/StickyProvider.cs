@@ -282,14 +282,14 @@ namespace VALMEBEX.WebSync.Server
 						try
 						{
 							InitializeClientSupport();
+							// The flag is set only when initialization succeeds, so a failed
+							// heartbeat thread is retried on the next connect.
+							ClientSupportInitialized = true;
 						}
 						catch (Exception e)
 						{
 							Log.Error("Could not initialize sticky client support.", e);
 						}
-						// The flag is set even when initialization throws, so a failed heartbeat
-						// thread is not retried. Connections continue without heartbeats.
-						ClientSupportInitialized = true;
 					}
 				}
 			}

@@ -72,14 +72,14 @@ namespace VALMEBEX.WebSync.Server
 						try
 						{
 							InitializePullClientSupport();
+							// Set only when initialization succeeded, so a failed setup is attempted
+							// again on the next connect.
+							this.PullClientSupportInitialized = true;
 						}
 						catch (Exception ex)
 						{
 							VALMEBEX.Server.Logger.Log.Error("Could not initialize sticky-pull client support.", ex);
 						}
-						// Set even when initialization failed, so a failing setup is attempted and
-						// logged only once rather than on every connect.
-						this.PullClientSupportInitialized = true;
 					}
 				}
 			}

@@ -174,6 +174,28 @@ namespace LobbyCentral.Tests
         }
 
         [Fact]
+        public void AClientLastActiveBeforeTheTickCountWrapsIdlesAfterIt()
+        {
+            var cache = new TickCache { Now = int.MaxValue - 10 };
+            var clientId = Guid.NewGuid();
+            cache.AddClient(clientId, Guid.NewGuid(), Guid.NewGuid());
+            cache.Now = int.MinValue + 10;
+            Assert.Empty(cache.GetIdledClients(60000));
+            cache.Now = int.MinValue + 100000;
+            Assert.Equal(clientId, cache.GetIdledClients(60000).Single().ClientId);
+        }
+
+        private class TickCache : Cache
+        {
+            public int Now;
+
+            protected override int GetCurrentTimestamp()
+            {
+                return Now;
+            }
+        }
+
+        [Fact]
         public void ShutdownAnswersHeldConnectsAndStopsTheProvider()
         {
             var loaded = RequestHandler.RequestManager;
