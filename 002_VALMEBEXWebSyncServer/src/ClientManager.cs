@@ -201,7 +201,7 @@ namespace VALMEBEX.WebSync.Server
         }
       }
 
-      body = GetEmbeddedResource(assembly, baseResourcePath, "fm.network.frame.htm").Replace("!{JSClientSource}", clientScript);
+      body = GetEmbeddedResource(assembly, baseResourcePath, "fm.network.frame.htm").Replace("!{JSClientSource}", HttpUtility.HtmlAttributeEncode(clientScript));
       header = "<!-- WebSync Client Frame, Version " + version + " -->";
     }
 
@@ -209,7 +209,7 @@ namespace VALMEBEX.WebSync.Server
     {
       var debug = IsDebug(request);
 
-      var cachedClient = (cache[request.RawUrl] as string);
+      var cachedClient = (cache[request.Url.AbsoluteUri] as string);
       if (!string.IsNullOrEmpty(cachedClient))
         return cachedClient;
 
@@ -226,7 +226,7 @@ namespace VALMEBEX.WebSync.Server
       }
 
       cachedClient = "/* " + Copyright + " */\n\n" + header + "\n\n" + body;
-      cache[request.RawUrl] = cachedClient;
+      cache[request.Url.AbsoluteUri] = cachedClient;
       return cachedClient;
     }
 
@@ -258,11 +258,11 @@ namespace VALMEBEX.WebSync.Server
         fmWebSyncStreamHost = fmWebSyncHost;
 
       var builder = new StringBuilder(
-        "var fmWebSyncHost = '" + fmWebSyncHost
-        + "', fmWebSyncStreamHost = '" + fmWebSyncStreamHost
+        "var fmWebSyncHost = '" + HttpUtility.JavaScriptStringEncode(fmWebSyncHost)
+        + "', fmWebSyncStreamHost = '" + HttpUtility.JavaScriptStringEncode(fmWebSyncStreamHost)
         + "', fmWebSyncClientPath = '" + clientScriptPath
         + "', fmWebSyncRequestPath = '" + requestScriptPath
-        + "', fmWebSyncClientScriptUrl = '" + request.Url
+        + "', fmWebSyncClientScriptUrl = '" + HttpUtility.JavaScriptStringEncode(request.Url.ToString())
         + "', fmWebSyncVersion = '" + version
         + "', fmWebSyncVersionSpecified = " + request.QueryString.AllKeys.Contains("v").ToString().ToLowerInvariant()
         + ", fmWebSyncDebug = " + debug.ToString().ToLowerInvariant()

@@ -330,9 +330,10 @@ namespace VALMEBEX.WebSync.Server
 				}
 				catch (Exception ex)
 				{
-					// Any failure, including network errors from the target, is only logged; the
-					// client then receives whatever was already written.
+					// Any failure, including network errors from the target, is logged and answered
+					// with the error reply.
 					VALMEBEX.Server.Logger.Log.Error("Could not route request.", ex);
+					ResponseWriter.WriteMessages(context, null, new Message[] { MessageUtility.BuildIISExceptionResponse(ex) });
 				}
 			}
 		}

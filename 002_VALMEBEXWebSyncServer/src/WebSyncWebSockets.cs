@@ -82,6 +82,7 @@ namespace VALMEBEX.WebSync.Server
                 var socket = context.WebSocket;
 
                 var socketArrayBuffer = new byte[8192]; // 8k buffer
+                var sendLock = new SemaphoreSlim(1, 1); // the socket takes one send at a time
 
                 var sessionAccessLevel = SessionAccessLevel.None;
                 if (context.Items != null && context.Items.Contains("sessionAccessLevel"))
@@ -147,6 +148,7 @@ namespace VALMEBEX.WebSync.Server
                                 {
                                     try
                                     {
+                                        await sendLock.WaitAsync();
                                         var disableBinary = headers["X-VALMEBEX-DisableBinary"] == "true";
 
                                         if (!disableBinary && requests != null)
@@ -195,6 +197,10 @@ namespace VALMEBEX.WebSync.Server
                                     catch (Exception ex)
                                     {
                                         Logger.Log.Error("Unknown exception processing WebSocket response.", ex);
+                                    }
+                                    finally
+                                    {
+                                        sendLock.Release();
                                     }
                                 });
                             };

@@ -400,9 +400,8 @@ namespace VALMEBEX.WebSync.Server.Providers {
         return false;
       }
 
-      // The lookup key uses the upper-cased domain key, so this finds only subscriptions that were
-      // stored under an upper-case domain key.
-      var subscription = GetSubscription(message.Channel, publisherIdentity.DomainKey.ToUpperInvariant());
+      // The lookup key is the domain key as stored, the same as when the client subscribed.
+      var subscription = GetSubscription(message.Channel, publisherIdentity.DomainKey);
       if (subscription == null) {
         if (Log.IsDebugEnabled) {
           Log.Debug("No subscribers for channel " + message.Channel + " and key " + publisherIdentity.DomainKey + " were found.");

@@ -43,7 +43,10 @@ namespace VALMEBEX.WebSync.Server.Providers
 
     public int GetClientCount()
     {
-      return Clients.Count;
+      lock (ClientsLock)
+      {
+        return Clients.Count;
+      }
     }
 
     public void Distribute(Message message, string publisherId, bool includePublisher)

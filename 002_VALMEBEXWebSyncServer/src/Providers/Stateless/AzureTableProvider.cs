@@ -164,7 +164,7 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
         }
 
         /// <summary>
-        /// Removes a bound record and copies its stored value and privacy back into the returned
+        /// Removes each bound record and copies its stored value and privacy back into the returned
         /// record. Returns null when the client row is not found.
         /// </summary>
         public override Record[] UnbindClient(ClientIdentity clientIdentity, Record[] records)
@@ -189,7 +189,6 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
                     record.Private = bindingEntity.Private;
                     ctx2.Delete(bindingEntity, false);
                     save = true;
-                    break;
                 }
             }
 

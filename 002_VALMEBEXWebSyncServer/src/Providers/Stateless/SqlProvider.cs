@@ -48,10 +48,10 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
     #region SQL
 
     /// <summary>
-    /// Shared by all instances and written without a lock; concurrent first loads of the same
+    /// Shared by all instances, with synchronized writes; concurrent first loads of the same
     /// script may both read the resource, and each stores the same text.
     /// </summary>
-    internal static Hashtable EmbeddedSqls = new Hashtable();
+    internal static Hashtable EmbeddedSqls = Hashtable.Synchronized(new Hashtable());
 
     /// <summary>
     /// Loads a named SQL script from the assembly resources once and caches it in EmbeddedSqls. A

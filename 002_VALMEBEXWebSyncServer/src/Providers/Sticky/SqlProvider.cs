@@ -66,7 +66,7 @@ namespace VALMEBEX.WebSync.Server.Providers.Sticky
         /// <summary>
         /// Caching repository for embedded SQL. Key = name, Value = SQL
         /// </summary>
-        internal static Hashtable EmbeddedSqls = new Hashtable();
+        internal static Hashtable EmbeddedSqls = Hashtable.Synchronized(new Hashtable());
 
         /// <summary>
         /// Returns the SQL contained within the embedded SQL file of the provided name, assuming it 
@@ -110,7 +110,7 @@ namespace VALMEBEX.WebSync.Server.Providers.Sticky
             //Cache embedded SQL.
             EmbeddedSqls[name] = sql;
 
-            // The Hashtable is shared across threads and written without a lock, so two threads
+            // The Hashtable is shared across threads and its writes are synchronized, so two threads
             // may load the same resource at the same time; both store the same text.
             return sql;
         }
@@ -1033,9 +1033,8 @@ namespace VALMEBEX.WebSync.Server.Providers.Sticky
             string channel;
             foreach (XmlNode node in doc.FirstChild.ChildNodes)
             {
-                // Channels are read from the attribute named c, so the stored fragment must use
-                // that name; a node without it throws NullReferenceException.
-                channel = node.Attributes["c"].Value;
+                // Channels are read from the attribute named v, the name ChannelsToXml writes.
+                channel = node.Attributes["v"].Value;
                 result.Add(channel);
             }
 

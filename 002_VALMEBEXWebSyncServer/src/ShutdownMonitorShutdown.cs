@@ -1,6 +1,0 @@
-namespace VALMEBEX.WebSync.Server {
-    /// <summary>
-    /// Called when shutdown is detected.
-    /// </summary>
-    internal delegate void ShutdownMonitorShutdown();
-}
