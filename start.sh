@@ -8,11 +8,11 @@ root=$(cd "$(dirname "$0")" && pwd)
 host=${HOST:-127.0.0.1}
 port=${PORT:-8080}
 fcgi_port=${FCGI_PORT:-9000}
-site=$(cd "${SITE_DIR:-$root/001_LobbyCentralOnlineServer}" && pwd)
+site=$(cd "${SITE_DIR:-$root/LobbyCentral.Online.Server}" && pwd)
 
-dotnet build "$root/001_LobbyCentralOnlineServer/LobbyCentral.Online.Server.csproj" -nologo -v q >&2
-if [ "$site" != "$root/001_LobbyCentralOnlineServer" ]; then
-  mkdir -p "$site/bin" && cp "$root/001_LobbyCentralOnlineServer/bin/"*.dll "$site/bin/"
+dotnet build "$root/LobbyCentral.Online.Server/LobbyCentral.Online.Server.csproj" -nologo -v q >&2
+if [ "$site" != "$root/LobbyCentral.Online.Server" ]; then
+  mkdir -p "$site/bin" && cp "$root/LobbyCentral.Online.Server/bin/"*.dll "$site/bin/"
 fi
 
 run=$(mktemp -d)

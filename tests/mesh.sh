@@ -31,7 +31,7 @@ for n in 1 2; do
   ip -n lcmesh$n route add default dev lcmesh$n-eth
 done
 
-dotnet build "$root/001_LobbyCentralOnlineServer/LobbyCentral.Online.Server.csproj" -nologo -v q > /dev/null
+dotnet build "$root/LobbyCentral.Online.Server/LobbyCentral.Online.Server.csproj" -nologo -v q > /dev/null
 for n in 1 2; do
   site=$(mktemp -d); dirs+=("$site")
   cp "$root/tests/mesh/Count.ashx" "$site/"

@@ -44,7 +44,7 @@ kill -TERM "$other"; wait "$other"
 
 # A provider type that does not exist: the site answers the fatal text.
 broken=$(mktemp -d)
-sed 's/providerType="[^"]*"/providerType="LobbyCentral.NoSuchProvider"/' "$root/001_LobbyCentralOnlineServer/web.config" > "$broken/web.config"
+sed 's/providerType="[^"]*"/providerType="LobbyCentral.NoSuchProvider"/' "$root/LobbyCentral.Online.Server/web.config" > "$broken/web.config"
 PORT=18082 FCGI_PORT=19002 SITE_DIR=$broken "$root/start.sh" > /tmp/site-broken.log 2>&1 &
 other=$!
 wait_up http://127.0.0.1:18082/request.ashx
