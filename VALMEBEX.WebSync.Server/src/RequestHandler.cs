@@ -579,7 +579,7 @@ namespace VALMEBEX.WebSync.Server
 			{
 				// The client is told which records were actually bound, taken from the manager's
 				// output, which may differ from the requested records.
-				Message message = new Message("/meta/bind") { Records = boundRecords };
+				Message message = new Message(MetaChannels.Bind) { Records = boundRecords };
 				// Sent with notifier Guid.Empty, the server identity, and no bindings filter, so
 				// only this client ID is targeted; the tag "fm.server" marks it as a server meta
 				// message.
@@ -697,7 +697,7 @@ namespace VALMEBEX.WebSync.Server
 			{
 				// The notification reports the records the manager actually removed, not the
 				// requested list.
-				Message message = new Message("/meta/unbind") { Records = unboundRecords };
+				Message message = new Message(MetaChannels.Unbind) { Records = unboundRecords };
 				// Sent even if the unbind failed; it uses the server notifier identity and no
 				// bindings filter.
 				RequestHandler.RequestManager.ServerNotify(new Notification[] { new Notification(clientId, message.ToJson(), "fm.server") }, Guid.Empty, domainKey.Value, null);
@@ -852,7 +852,7 @@ namespace VALMEBEX.WebSync.Server
 			{
 				// The message carries the manager's resulting channels and tag, so the client sees
 				// the state the server actually recorded.
-				Message message = new Message("/meta/subscribe") { Channels = subscribedChannels, Tag = subscribedTag };
+				Message message = new Message(MetaChannels.Subscribe) { Channels = subscribedChannels, Tag = subscribedTag };
 				// The notification goes out regardless of success, with the server notifier
 				// identity and no bindings filter.
 				RequestHandler.RequestManager.ServerNotify(new Notification[] { new Notification(clientId, message.ToJson(), "fm.server") }, Guid.Empty, domainKey.Value, null);
@@ -1004,7 +1004,7 @@ namespace VALMEBEX.WebSync.Server
 			if (notifyClient)
 			{
 				// The client is told the channels and tag that the manager reports as removed.
-				Message message = new Message("/meta/unsubscribe") { Channels = unsubscribedChannels, Tag = unsubscribedTag };
+				Message message = new Message(MetaChannels.Unsubscribe) { Channels = unsubscribedChannels, Tag = unsubscribedTag };
 				RequestHandler.RequestManager.ServerNotify(new Notification[] { new Notification(clientId, message.ToJson(), "fm.server") }, Guid.Empty, domainKey.Value, null);
 			}
 			return success;

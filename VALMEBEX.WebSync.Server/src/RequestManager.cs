@@ -122,7 +122,7 @@ namespace VALMEBEX.WebSync.Server
 				{
 					// Notifications carry no channel, so the refusal is reported against the fixed
 					// notify meta channel.
-					callback( Notification.ToMessages( notifications ), notifications.ToList().ConvertAll( x => MessageUtility.BuildPublisherNotAllowedResponse( "/meta/notify", x.Extensions ) ).ToArray() );
+					callback( Notification.ToMessages( notifications ), notifications.ToList().ConvertAll( x => MessageUtility.BuildPublisherNotAllowedResponse( MetaChannels.Notify, x.Extensions ) ).ToArray() );
 					return;
 				}
 				foreach ( Notification notification in notifications )
@@ -397,7 +397,7 @@ namespace VALMEBEX.WebSync.Server
 
 		internal bool ServerBind( Guid clientId, Record[] records, out Record[] boundRecords, Guid domainKey )
 		{
-			Message[] messages = new[] { new Message( "/meta/bind" )
+			Message[] messages = new[] { new Message( MetaChannels.Bind )
 			                             	{
 			                             		ClientId = clientId,
 			                             		Records = records,
@@ -411,7 +411,7 @@ namespace VALMEBEX.WebSync.Server
 
 		internal bool ServerUnbind( Guid clientId, Record[] records, out Record[] unboundRecords, Guid domainKey )
 		{
-			Message[] messages = new[] { new Message( "/meta/unbind" )
+			Message[] messages = new[] { new Message( MetaChannels.Unbind )
 			                             	{
 			                             		ClientId = clientId,
 			                             		Records = records,
@@ -425,7 +425,7 @@ namespace VALMEBEX.WebSync.Server
 
 		internal bool ServerSubscribe( Guid clientId, string[] channels, string tag, out string[] subscribedChannels, out string subscribedTag, Guid domainKey )
 		{
-			Message[] messages = new[] { new Message( "/meta/subscribe" )
+			Message[] messages = new[] { new Message( MetaChannels.Subscribe )
 			                             	{
 			                             		ClientId = clientId,
 			                             		Channels = channels,
@@ -441,7 +441,7 @@ namespace VALMEBEX.WebSync.Server
 
 		internal bool ServerUnsubscribe( Guid clientId, string[] channels, string tag, out string[] unsubscribedChannels, out string unsubscribedTag, Guid domainKey )
 		{
-			Message[] messages = new[] { new Message( "/meta/unsubscribe" )
+			Message[] messages = new[] { new Message( MetaChannels.Unsubscribe )
 			                             	{
 			                             		ClientId = clientId,
 			                             		Channels = channels,
@@ -842,7 +842,7 @@ namespace VALMEBEX.WebSync.Server
 
 			// ==== Raise BeforeDisconnect event
 
-			Message message = new Message( "/meta/disconnect" )
+			Message message = new Message( MetaChannels.Disconnect )
 			{
 				ClientId = client.ClientId,
 				SessionId = client.SessionId,
@@ -859,7 +859,7 @@ namespace VALMEBEX.WebSync.Server
 				{
 					WebSyncEventArgs subscriptionArgs = new WebSyncEventArgs { Forced = true, Client = client, DomainKey = client.DomainKey, Context = null, RequestHeaders = null, Source = eventSource };
 
-					Message submessage = new Message( "/meta/unsubscribe" )
+					Message submessage = new Message( MetaChannels.Unsubscribe )
 					{
 						ClientId = client.ClientId,
 						SessionId = client.SessionId,
@@ -885,7 +885,7 @@ namespace VALMEBEX.WebSync.Server
 
 				WebSyncEventArgs bindingArgs = new WebSyncEventArgs { Forced = true, Client = client, DomainKey = client.DomainKey, Context = null, RequestHeaders = null, Source = eventSource };
 
-				Message submessage = new Message( "/meta/unbind" )
+				Message submessage = new Message( MetaChannels.Unbind )
 				{
 					ClientId = client.ClientId,
 					SessionId = client.SessionId,
@@ -950,12 +950,12 @@ namespace VALMEBEX.WebSync.Server
 			// handshake fails with a negotiation error rather than an exception.
 			connectionTypes = SupportedConnectionTypes.Intersect( args.Message.SupportedConnectionTypes ).ToArray();
 			if ( connectionTypes.Length == 0 )
-				return MessageUtility.BuildUnsuccessfulHandshakeResponse( "702::A common connection type could not be negotiated.", args.Message.Extensions, args.Message.Id, null, null, null, args.Message.Timestamp );
+				return MessageUtility.BuildUnsuccessfulHandshakeResponse( ErrorCode.InvalidConnectionType, args.Message.Extensions, args.Message.Id, null, null, null, args.Message.Timestamp );
 
 			// ========
 
 			if ( !Provider._ConnectClient( args.DomainKey, out Guid clientId, out Guid sessionId ) )
-				return MessageUtility.BuildUnsuccessfulHandshakeResponse( "701::The handshake operation failed.", args.Message.Extensions, args.Message.Id, null, null, null, args.Message.Timestamp );
+				return MessageUtility.BuildUnsuccessfulHandshakeResponse( ErrorCode.HandshakeFailure, args.Message.Extensions, args.Message.Id, null, null, null, args.Message.Timestamp );
 
 			// ==== Save client and session ID...
 
@@ -984,7 +984,7 @@ namespace VALMEBEX.WebSync.Server
 			// ==== Disconnect client and ensure the client still exists...
 
 			if ( !Provider._DisconnectClient( args.Message.ClientId.Value, args.Message.SessionId.Value, args.DomainKey ) )
-				return MessageUtility.BuildDisconnectResponse( args.Message.ClientId, false, "751::The disconnect operation failed.", args.Message.Extensions, args.Message.Id, args.Message.Timestamp );
+				return MessageUtility.BuildDisconnectResponse( args.Message.ClientId, false, ErrorCode.DisconnectFailure, args.Message.Extensions, args.Message.Id, args.Message.Timestamp );
 
 			// == Raise Unsubscribe and Unbind events...
 
@@ -994,7 +994,7 @@ namespace VALMEBEX.WebSync.Server
 				{
 					WebSyncEventArgs eventArgs = new WebSyncEventArgs { Forced = true, Client = args.Client, DomainKey = args.DomainKey, DomainName = args.DomainName, Context = args.Context, RequestHeaders = args.RequestHeaders, Source = args.Source };
 
-					Message request = new Message( "/meta/unsubscribe" )
+					Message request = new Message( MetaChannels.Unsubscribe )
 					{
 						ClientId = args.Message.ClientId,
 						SessionId = args.Message.SessionId,
@@ -1016,7 +1016,7 @@ namespace VALMEBEX.WebSync.Server
 
 				WebSyncEventArgs eventArgs = new WebSyncEventArgs { Forced = true, Client = args.Client, DomainKey = args.DomainKey, DomainName = args.DomainName, Context = args.Context, RequestHeaders = args.RequestHeaders, Source = args.Source };
 
-				Message request = new Message( "/meta/unbind" )
+				Message request = new Message( MetaChannels.Unbind )
 				{
 					ClientId = args.Message.ClientId,
 					SessionId = args.Message.SessionId,
@@ -1076,7 +1076,7 @@ namespace VALMEBEX.WebSync.Server
 			
 			bool success = Provider._BindClient( args.Message.ClientId.Value, args.Message.SessionId.Value, args.DomainKey, args.Message.Records );
 			if ( !success )
-				return MessageUtility.BuildBindResponse( args.Message.ClientId, args.Message.Records, false, null, "761::The bind operation failed.", args.Message.Extensions, args.Message.Id, args.Message.Timestamp );
+				return MessageUtility.BuildBindResponse( args.Message.ClientId, args.Message.Records, false, null, ErrorCode.BindFailure, args.Message.Extensions, args.Message.Id, args.Message.Timestamp );
 
 			// ========
 
@@ -1120,7 +1120,7 @@ namespace VALMEBEX.WebSync.Server
 
 			bool success = Provider._UnbindClient( args.Message.ClientId.Value, args.Message.SessionId.Value, args.DomainKey, args.Message.Records );
 			if ( !success )
-				return MessageUtility.BuildUnbindResponse( args.Message.ClientId, args.Message.Records, false, null, "771::The unbind operation failed.", args.Message.Extensions, args.Message.Id, args.Message.Timestamp );
+				return MessageUtility.BuildUnbindResponse( args.Message.ClientId, args.Message.Records, false, null, ErrorCode.UnbindFailure, args.Message.Extensions, args.Message.Id, args.Message.Timestamp );
 
 			// ========
 
@@ -1166,7 +1166,7 @@ namespace VALMEBEX.WebSync.Server
 
 			bool success = Provider._SubscribeClient( args.Message.ClientId.Value, args.Message.SessionId.Value, args.DomainKey, args.Message.Channels, args.Message.Tag );
 			if ( !success )
-				return MessageUtility.BuildSubscribeResponse( args.Message.ClientId, args.Message.Channels, false, null, "721::The subscribe operation failed.", args.Message.Extensions, args.Message.Id, args.Message.Timestamp );
+				return MessageUtility.BuildSubscribeResponse( args.Message.ClientId, args.Message.Channels, false, null, ErrorCode.SubscribeFailure, args.Message.Extensions, args.Message.Id, args.Message.Timestamp );
 
 			// ========
 
@@ -1214,7 +1214,7 @@ namespace VALMEBEX.WebSync.Server
 
 			bool success = Provider._UnsubscribeClient( args.Message.ClientId.Value, args.Message.SessionId.Value, args.DomainKey, args.Message.Channels, args.Message.Tag );
 			if ( !success )
-				return MessageUtility.BuildUnsubscribeResponse( args.Message.ClientId, args.Message.Channels, false, null, "741::The unsubscribe operation failed.", args.Message.Extensions, args.Message.Id, args.Message.Timestamp );
+				return MessageUtility.BuildUnsubscribeResponse( args.Message.ClientId, args.Message.Channels, false, null, ErrorCode.UnsubscribeFailure, args.Message.Extensions, args.Message.Id, args.Message.Timestamp );
 
 			// ========
 
@@ -1259,7 +1259,7 @@ namespace VALMEBEX.WebSync.Server
 			// ==== If queue operation fails, return an error
 
 			if ( !success )
-				return MessageUtility.BuildPublishResponse( args.Message.Channel, false, null, "731::The publish operation failed.", args.Message.ClientId, args.Message.Extensions, args.Message.Id, null, args.Message.Timestamp );
+				return MessageUtility.BuildPublishResponse( args.Message.Channel, false, null, ErrorCode.PublishFailure, args.Message.ClientId, args.Message.Extensions, args.Message.Id, null, args.Message.Timestamp );
 
 			// ==== Return a successful response...
 
@@ -1290,7 +1290,7 @@ namespace VALMEBEX.WebSync.Server
 			// A notify must name a target client. Without one, it fails with its own error code
 			// instead of an exception.
 			if ( notifyClientId == null )
-				return MessageUtility.BuildNotifyResponse( false, null, "782::The notify operation requires a target client ID.", args.Message.ClientId, args.Message.Extensions, args.Message.Id, null, args.Message.Timestamp );
+				return MessageUtility.BuildNotifyResponse( false, null, ErrorCode.NotifyMissingClientId, args.Message.ClientId, args.Message.Extensions, args.Message.Id, null, args.Message.Timestamp );
 
 			// ==== Deliver the message
 
@@ -1303,7 +1303,7 @@ namespace VALMEBEX.WebSync.Server
 													args.Message.Timestamp
 			                                    ), args.DomainKey );
 			if ( !success )
-				return MessageUtility.BuildNotifyResponse( false, null, "781::The notify operation failed.", args.Message.ClientId, args.Message.Extensions, args.Message.Id, null, args.Message.Timestamp );
+				return MessageUtility.BuildNotifyResponse( false, null, ErrorCode.NotifyFailure, args.Message.ClientId, args.Message.Extensions, args.Message.Id, null, args.Message.Timestamp );
 
 			// ==== Return a successful response...
 
@@ -1407,7 +1407,7 @@ namespace VALMEBEX.WebSync.Server
 
 			// ==== Determine appropriate default security settings...
 
-			bool isRequestEvent = ( 524799 & ( int )info.EventType ) == ( int )info.EventType;
+			bool isRequestEvent = ( EventType.AllBefore & info.EventType ) == info.EventType;
 			object[] securityAttributes = methodInfo.GetCustomAttributes( typeof( WebSyncSecurityAttribute ), true );
 			if ( securityAttributes.Length == 0 )
 				if ( isRequestEvent )
@@ -1497,7 +1497,7 @@ namespace VALMEBEX.WebSync.Server
 
 			// This is the same mask test used at registration to tell request (Before) events from
 			// After events.
-			bool isRequestEvent = ( 524799 & ( int )eventType ) == ( int )eventType;
+			bool isRequestEvent = ( EventType.AllBefore & eventType ) == eventType;
 
 			// Fire-and-forget hooks run on the thread pool with the same args and messages that
 			// the synchronous path keeps using. Any changes they make may land after this method

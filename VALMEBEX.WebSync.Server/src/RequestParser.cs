@@ -38,9 +38,9 @@ namespace VALMEBEX.WebSync.Server
         return false;
       // Only the first message decides the kind of the whole batch; a client ID or a handshake
       // marks it as ordinary messages, and later entries are not checked.
-      if (_messages[0].ClientId.HasValue || _messages[0].BayeuxChannel == "/meta/handshake")
+      if (_messages[0].ClientId.HasValue || _messages[0].BayeuxChannel == MetaChannels.Handshake)
         messages = _messages;
-      else if (_messages[0].BayeuxChannel == "/meta/notify")
+      else if (_messages[0].BayeuxChannel == MetaChannels.Notify)
         notifications = Notification.FromMessages(_messages);
       else
         publications = Publication.FromMessages(_messages);

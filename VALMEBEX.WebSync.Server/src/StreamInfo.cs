@@ -18,7 +18,7 @@ namespace VALMEBEX.WebSync.Server {
 		public bool IsTimeout() {
 			// A stream on the connect meta channel means the wait ended with no data, so it counts
 			// as a timeout.
-			return Message.Channel == "/meta/connect";
+			return Message.Channel == MetaChannels.Connect;
 		}
 
 		/// <summary>
@@ -30,7 +30,7 @@ namespace VALMEBEX.WebSync.Server {
 		public string Channel {
 			get {
 				// A timeout reports no channel.
-				if(Message.Channel == "/meta/connect") {
+				if(Message.Channel == MetaChannels.Connect) {
 					return null;
 				}
 				return Message.Channel;

@@ -270,7 +270,7 @@ namespace VALMEBEX.WebSync.Server
         {
             var serverActions = GetServerActions();
 
-            serverActions.Add(new Message("/meta/bind")
+            serverActions.Add(new Message(MetaChannels.Bind)
             {
                 Records = records
             });
@@ -282,7 +282,7 @@ namespace VALMEBEX.WebSync.Server
         {
             var serverActions = GetServerActions();
 
-            serverActions.Add(new Message("/meta/unbind")
+            serverActions.Add(new Message(MetaChannels.Unbind)
             {
                 Records = records
             });
@@ -294,7 +294,7 @@ namespace VALMEBEX.WebSync.Server
         {
             var serverActions = GetServerActions();
 
-            serverActions.Add(new Message("/meta/subscribe")
+            serverActions.Add(new Message(MetaChannels.Subscribe)
             {
                 Channels = channels,
                 Tag = tag
@@ -307,7 +307,7 @@ namespace VALMEBEX.WebSync.Server
         {
             var serverActions = GetServerActions();
 
-            serverActions.Add(new Message("/meta/unsubscribe")
+            serverActions.Add(new Message(MetaChannels.Unsubscribe)
             {
                 Channels = channels,
                 Tag = tag
