@@ -857,8 +857,8 @@ namespace VALMEBEX.WebSync.Server
             server.Received += ProcessTcpServerReceive;
             server.ReceiveFailed += ProcessTcpServerReceiveFailed;
 
-            byte[] indicationBytes = server.Receive();
-            MeshAnnounce announce = MeshAnnounce.FromBytes(indicationBytes);
+            byte[] announceBytes = server.Receive();
+            MeshAnnounce announce = MeshAnnounce.FromBytes(announceBytes);
             server.Announce = announce;
 
             if (Logger.Log.IsInfoEnabled)

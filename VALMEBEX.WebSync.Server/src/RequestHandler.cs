@@ -1271,28 +1271,28 @@ namespace VALMEBEX.WebSync.Server
 
 				// Get content parameters
 				byte[] contentBytes;
-				string contentType;
-				// The content must be read here to tell a plain browser GET, which has no content
-				// type, apart from a WebSync request sent with GET.
-				NetworkParser.GetRequestContent(context.Request, out contentBytes, out contentType);
+				string contentJson;
+				// The content must be read here to tell a plain browser GET, which has no JSON content,
+				// apart from a WebSync request sent with GET.
+				NetworkParser.GetRequestContent(context.Request, out contentBytes, out contentJson);
 				
 				// Check whether or not to display the welcome message
-				if (context.Request.HttpMethod == "GET" && String.IsNullOrEmpty(contentType))
+				if (context.Request.HttpMethod == "GET" && String.IsNullOrEmpty(contentJson))
 				{
 					// Any exception from a custom response handler falls back to the built-in
 					// response, so the welcome page never fails the request.
-					string result2 = "";
+					string responseBody = "";
 					try
 					{
 						// DefaultResponseHandler is never null because its setter replaces null
 						// with the built-in response.
-						result2 = DefaultResponseHandler(context);
+						responseBody = DefaultResponseHandler(context);
 					}
 					catch (Exception)
 					{
-						result2 = GetDefaultResponse(context);
+						responseBody = GetDefaultResponse(context);
 					}
-					result.WriteText(result2, "text/html");
+					result.WriteText(responseBody, "text/html");
 					result.SetCompleted(true);
 					return result;
 				}
@@ -1313,7 +1313,7 @@ namespace VALMEBEX.WebSync.Server
 					SessionAccessLevel = sessionAccessLevel,
 					DomainKey = domainKey,
 					DomainName = domainName,
-					RequestJson = contentType,
+					RequestJson = contentJson,
 					RequestBytes = contentBytes
 				};
 

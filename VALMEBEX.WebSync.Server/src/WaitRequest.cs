@@ -33,8 +33,8 @@ namespace VALMEBEX.WebSync.Server {
         /// once.
         /// </summary>
         internal Boolean IsTimedOut(Int32 timeout) {
-            Int64 num = DateTime.UtcNow.AddMilliseconds(-timeout).Ticks;
-            return this.DateTimeAdded.Ticks < num;
+            Int64 cutoffTicks = DateTime.UtcNow.AddMilliseconds(-timeout).Ticks;
+            return this.DateTimeAdded.Ticks < cutoffTicks;
         }
 
         #endregion

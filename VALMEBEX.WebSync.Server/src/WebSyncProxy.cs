@@ -72,12 +72,12 @@ namespace VALMEBEX.WebSync.Server
 				try
 				{
 					byte[] requestData;
-					string requestContentType;
-					NetworkParser.GetRequestContent(context.Request, out requestData, out requestContentType);
+					string requestJson;
+					NetworkParser.GetRequestContent(context.Request, out requestData, out requestJson);
 
-					// A GET with no content type has no batch, so a default page is returned
+					// A GET with no JSON content has no batch, so a default page is returned
 					// instead of proxying.
-					if (context.Request.HttpMethod == "GET" && string.IsNullOrEmpty(requestContentType))
+					if (context.Request.HttpMethod == "GET" && string.IsNullOrEmpty(requestJson))
 					{
 						string responseBody = "";
 						try
@@ -108,7 +108,7 @@ namespace VALMEBEX.WebSync.Server
 						Message[] requestMessages;
 						Publication[] requestPublications;
 						Notification[] requestNotifications;
-						if (!RequestParser.DeserializeMessages(requestContentType, requestData, out requestMessages, out requestPublications, out requestNotifications))
+						if (!RequestParser.DeserializeMessages(requestJson, requestData, out requestMessages, out requestPublications, out requestNotifications))
 						{
 							ResponseWriter.WriteMessages(context, null, new Message[] { MessageUtility.BuildDeserializationFailureResponse() });
 							return;
@@ -221,12 +221,12 @@ namespace VALMEBEX.WebSync.Server
 						Proxy.SendRequestData(Encoding.UTF8.GetBytes(Message.ToJsonMultiple(requestMessages)), webRequest);
 
 						byte[] outResponseData;
-						string outResponseContentType;
+						string outResponseJson;
 						using (HttpWebResponse webResponse = webRequest.GetResponse() as HttpWebResponse)
 						{
 							using (Stream webResponseStream = webResponse.GetResponseStream())
 							{
-								NetworkParser.GetContent(webResponseStream, webResponse.ContentType, out outResponseData, out outResponseContentType, false);
+								NetworkParser.GetContent(webResponseStream, webResponse.ContentType, out outResponseData, out outResponseJson, false);
 							}
 
 							// Copying the upstream response happens after the body is read and
@@ -239,7 +239,7 @@ namespace VALMEBEX.WebSync.Server
 						Notification[] responseNotifications;
 						// Response parsing mirrors request parsing, with failures reported to the
 						// client in the same way.
-						if (!RequestParser.DeserializeMessages(outResponseContentType, outResponseData, out responseMessages, out responsePublications, out responseNotifications))
+						if (!RequestParser.DeserializeMessages(outResponseJson, outResponseData, out responseMessages, out responsePublications, out responseNotifications))
 						{
 							ResponseWriter.WriteMessages(context, null, new Message[] { MessageUtility.BuildDeserializationFailureResponse() });
 							return;

@@ -62,35 +62,35 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
         /// </summary>
         private void ManageTables()
         {
-            var ctx1 = new ClientServiceContext(TableEndpoint, Credentials);
-            ctx1.CreateIfNotExist();
-            var t = new ClientEntity() { DomainKey = Guid.NewGuid().ToString(), ClientId = Provider.NewClientId(), };
-            ctx1.Insert(t, true);
-            ctx1.Delete(t, true);
+            var clientContext = new ClientServiceContext(TableEndpoint, Credentials);
+            clientContext.CreateIfNotExist();
+            var clientEntity = new ClientEntity() { DomainKey = Guid.NewGuid().ToString(), ClientId = Provider.NewClientId(), };
+            clientContext.Insert(clientEntity, true);
+            clientContext.Delete(clientEntity, true);
 
-            var ctx2 = new SubscriptionServiceContext(TableEndpoint, Credentials);
-            ctx2.CreateIfNotExist();
-            var t2 = new SubscriptionEntity() { DomainKey = Guid.NewGuid().ToString() };
-            ctx2.Insert(t2, true);
-            ctx2.Delete(t2, true);
+            var subscriptionContext = new SubscriptionServiceContext(TableEndpoint, Credentials);
+            subscriptionContext.CreateIfNotExist();
+            var subscriptionEntity = new SubscriptionEntity() { DomainKey = Guid.NewGuid().ToString() };
+            subscriptionContext.Insert(subscriptionEntity, true);
+            subscriptionContext.Delete(subscriptionEntity, true);
 
-            var ctx3 = new BindingServiceContext(TableEndpoint, Credentials);
-            ctx3.CreateIfNotExist();
-            var t3 = new BindingEntity() { DomainKey = Guid.NewGuid().ToString() };
-            ctx3.Insert(t3, true);
-            ctx3.Delete(t3, true);
+            var bindingContext = new BindingServiceContext(TableEndpoint, Credentials);
+            bindingContext.CreateIfNotExist();
+            var bindingEntity = new BindingEntity() { DomainKey = Guid.NewGuid().ToString() };
+            bindingContext.Insert(bindingEntity, true);
+            bindingContext.Delete(bindingEntity, true);
 
-            var ctx4 = new PublishedMessageServiceContext(TableEndpoint, Credentials);
-            ctx4.CreateIfNotExist();
-            var t4 = new PublishedMessageEntity() { MessageId = Guid.NewGuid().ToString() };
-            ctx4.Insert(t4, true);
-            ctx4.Delete(t4, true);
+            var publishedMessageContext = new PublishedMessageServiceContext(TableEndpoint, Credentials);
+            publishedMessageContext.CreateIfNotExist();
+            var publishedMessageEntity = new PublishedMessageEntity() { MessageId = Guid.NewGuid().ToString() };
+            publishedMessageContext.Insert(publishedMessageEntity, true);
+            publishedMessageContext.Delete(publishedMessageEntity, true);
 
-            var ctx5 = new DeliveredMessageServiceContext(TableEndpoint, Credentials);
-            ctx5.CreateIfNotExist();
-            var t5 = new DeliveredMessageEntity();
-            ctx5.Insert(t5, true);
-            ctx5.Delete(t5, true);
+            var deliveredMessageContext = new DeliveredMessageServiceContext(TableEndpoint, Credentials);
+            deliveredMessageContext.CreateIfNotExist();
+            var deliveredMessageEntity = new DeliveredMessageEntity();
+            deliveredMessageContext.Insert(deliveredMessageEntity, true);
+            deliveredMessageContext.Delete(deliveredMessageEntity, true);
         }
 
         #region Provider
@@ -121,8 +121,8 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
             var clientEntity = ctx.First(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.RowKey == Encoder.Encode(clientIdentity.ClientId));
             if (clientEntity == null) { return null; }
 
-            var ctx2 = new BindingServiceContext(TableEndpoint, Credentials);
-            var bindingEntities = ctx2.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
+            var bindingContext = new BindingServiceContext(TableEndpoint, Credentials);
+            var bindingEntities = bindingContext.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
 
             var save = false;
 
@@ -134,7 +134,7 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
                 var bindingEntity = bindingEntities.FirstOrDefault(x => x.Key == record.Key);
                 if (bindingEntity == null)
                 {
-                    ctx2.Insert(new BindingEntity()
+                    bindingContext.Insert(new BindingEntity()
                     {
                         ClientId = clientIdentity.ClientId,
                         DomainKey = clientIdentity.DomainKey,
@@ -148,7 +148,7 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
                 {
                     bindingEntity.Private = record.Private.Value;
                     bindingEntity.ValueJson = record.ValueJson;
-                    ctx2.Update(bindingEntity, false);
+                    bindingContext.Update(bindingEntity, false);
                     save = true;
                 }
             }
@@ -157,7 +157,7 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
             // call.
             if (save)
             {
-                ctx2.Save(true);
+                bindingContext.Save(true);
             }
 
             return records;
@@ -173,8 +173,8 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
             var clientEntity = ctx.First(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.RowKey == Encoder.Encode(clientIdentity.ClientId));
             if (clientEntity == null) { return null; }
 
-            var ctx2 = new BindingServiceContext(TableEndpoint, Credentials);
-            var bindingEntities = ctx2.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
+            var bindingContext = new BindingServiceContext(TableEndpoint, Credentials);
+            var bindingEntities = bindingContext.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
 
             var save = false;
 
@@ -187,14 +187,14 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
                 {
                     record.ValueJson = bindingEntity.ValueJson;
                     record.Private = bindingEntity.Private;
-                    ctx2.Delete(bindingEntity, false);
+                    bindingContext.Delete(bindingEntity, false);
                     save = true;
                 }
             }
 
             if (save)
             {
-                ctx2.Save(true);
+                bindingContext.Save(true);
             }
 
             return records;
@@ -211,8 +211,8 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
             var clientEntity = ctx.First(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.RowKey == Encoder.Encode(clientIdentity.ClientId));
             if (clientEntity == null) { return null; }
 
-            var ctx2 = new SubscriptionServiceContext(TableEndpoint, Credentials);
-            var subscriptionEntities = ctx2.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
+            var subscriptionContext = new SubscriptionServiceContext(TableEndpoint, Credentials);
+            var subscriptionEntities = subscriptionContext.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
 
             var save = false;
 
@@ -220,7 +220,7 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
             {
                 if (!subscriptionEntities.Exists(x => x.Channel == channel))
                 {
-                    ctx2.Insert(new SubscriptionEntity()
+                    subscriptionContext.Insert(new SubscriptionEntity()
                     {
                         Channel = channel,
                         ClientId = clientIdentity.ClientId,
@@ -232,7 +232,7 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
 
             if (save)
             {
-                ctx2.Save(true);
+                subscriptionContext.Save(true);
             }
 
             return channels;
@@ -248,8 +248,8 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
             var clientEntity = ctx.First(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.RowKey == Encoder.Encode(clientIdentity.ClientId));
             if (clientEntity == null) { return null; }
 
-            var ctx2 = new SubscriptionServiceContext(TableEndpoint, Credentials);
-            var subscriptionEntities = ctx2.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
+            var subscriptionContext = new SubscriptionServiceContext(TableEndpoint, Credentials);
+            var subscriptionEntities = subscriptionContext.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
 
             var save = false;
 
@@ -257,14 +257,14 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
             {
                 if (channels.Contains(subscriptionEntity.Channel))
                 {
-                    ctx2.Delete(subscriptionEntity, false);
+                    subscriptionContext.Delete(subscriptionEntity, false);
                     save = true;
                 }
             }
 
             if (save)
             {
-                ctx2.Save(true);
+                subscriptionContext.Save(true);
             }
 
             return channels;
@@ -283,17 +283,17 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
 
             ctx.Delete(clientEntity, true);
 
-            var ctx2 = new SubscriptionServiceContext(TableEndpoint, Credentials);
-            var subscriptionEntities = ctx2.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
+            var subscriptionContext = new SubscriptionServiceContext(TableEndpoint, Credentials);
+            var subscriptionEntities = subscriptionContext.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
 
             if (subscriptionEntities.Count > 0)
             {
                 foreach (var subscriptionEntity in subscriptionEntities)
                 {
-                    ctx2.Delete(subscriptionEntity, false);
+                    subscriptionContext.Delete(subscriptionEntity, false);
                 }
 
-                ctx2.Save(true);
+                subscriptionContext.Save(true);
             }
 
             return true;
@@ -331,45 +331,45 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
             // the storage calls to at most two here.
             if (clientEntities.Count > 0)
             {
-                var ctx2 = new SubscriptionServiceContext(TableEndpoint, Credentials);
-                var save2 = false;
-                var ctx3 = new BindingServiceContext(TableEndpoint, Credentials);
-                var save3 = false;
+                var subscriptionContext = new SubscriptionServiceContext(TableEndpoint, Credentials);
+                var saveSubscriptions = false;
+                var bindingContext = new BindingServiceContext(TableEndpoint, Credentials);
+                var saveBindings = false;
 
                 foreach (var clientEntity in clientEntities)
                 {
                     var subscribedChannels = new SubscribedChannels();
                     var boundRecords = new BoundRecords();
 
-                    var subscriptionEntities = ctx2.Select(x => x.PartitionKey == clientEntity.PartitionKey && x.ClientId == clientEntity.ClientId);
+                    var subscriptionEntities = subscriptionContext.Select(x => x.PartitionKey == clientEntity.PartitionKey && x.ClientId == clientEntity.ClientId);
 
                     foreach (var subscriptionEntity in subscriptionEntities)
                     {
                         subscribedChannels.Add(subscriptionEntity.Channel);
-                        ctx2.Delete(subscriptionEntity, false);
-                        save2 = true;
+                        subscriptionContext.Delete(subscriptionEntity, false);
+                        saveSubscriptions = true;
                     }
 
-                    var bindingEntities = ctx3.Select(x => x.PartitionKey == clientEntity.PartitionKey && x.ClientId == clientEntity.ClientId);
+                    var bindingEntities = bindingContext.Select(x => x.PartitionKey == clientEntity.PartitionKey && x.ClientId == clientEntity.ClientId);
 
                     foreach (var bindingEntity in bindingEntities)
                     {
                         boundRecords.Add(bindingEntity.Key, new Record() { Key = bindingEntity.Key, Private = bindingEntity.Private, ValueJson = bindingEntity.ValueJson });
-                        ctx3.Delete(bindingEntity, false);
-                        save3 = true;
+                        bindingContext.Delete(bindingEntity, false);
+                        saveBindings = true;
                     }
 
                     idledClients.Add(new IdledClient() { Identity = new ClientIdentity(clientEntity.ClientId, clientEntity.DomainKey), BoundRecords = boundRecords, SubscribedChannels = subscribedChannels });
                 }
 
-                if (save2)
+                if (saveSubscriptions)
                 {
-                    ctx2.Save(true);
+                    subscriptionContext.Save(true);
                 }
 
-                if (save3)
+                if (saveBindings)
                 {
-                    ctx3.Save(true);
+                    bindingContext.Save(true);
                 }
             }
 
@@ -383,8 +383,8 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
         /// </summary>
         public override Boolean PublishMessage(Message message, ClientIdentity publisherIdentity, Boolean includePublisher)
         {
-            var ctx1 = new SubscriptionServiceContext(TableEndpoint, Credentials);
-            var subscriptionEntities = ctx1.Select(x => x.PartitionKey == Encoder.Encode(publisherIdentity.DomainKey) && x.Channel == message.Channel);
+            var subscriptionContext = new SubscriptionServiceContext(TableEndpoint, Credentials);
+            var subscriptionEntities = subscriptionContext.Select(x => x.PartitionKey == Encoder.Encode(publisherIdentity.DomainKey) && x.Channel == message.Channel);
 
             if (!includePublisher)
             {
@@ -393,7 +393,7 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
 
             if (subscriptionEntities.Count > 0)
             {
-                var ctx2 = new PublishedMessageServiceContext(TableEndpoint, Credentials);
+                var publishedMessageContext = new PublishedMessageServiceContext(TableEndpoint, Credentials);
 
                 // A large subscriber list is split into several entities, each with its own
                 // message id, so no ClientIds value exceeds the per-string cap.
@@ -401,7 +401,7 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
 
                 foreach (var joinedClientIds in joinedClientIdsList)
                 {
-                    ctx2.Insert(new PublishedMessageEntity()
+                    publishedMessageContext.Insert(new PublishedMessageEntity()
                     {
                         ClientIds = joinedClientIds,
                         DomainKey = publisherIdentity.DomainKey,
@@ -410,7 +410,7 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
                     }, false);
                 }
 
-                ctx2.Save(true);
+                publishedMessageContext.Save(true);
             }
 
             return true;
@@ -598,8 +598,8 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
                 return false;
             }
 
-            var ctx2 = new BindingServiceContext(TableEndpoint, Credentials);
-            var bindingEntities = ctx2.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
+            var bindingContext = new BindingServiceContext(TableEndpoint, Credentials);
+            var bindingEntities = bindingContext.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
 
             boundRecords = new BoundRecords();
 
@@ -608,8 +608,8 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
                 boundRecords.Add(bindingEntity.Key, new Record() { Key = bindingEntity.Key, Private = bindingEntity.Private, ValueJson = bindingEntity.ValueJson });
             }
 
-            var ctx3 = new SubscriptionServiceContext(TableEndpoint, Credentials);
-            var subscriptionEntities = ctx3.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
+            var subscriptionContext = new SubscriptionServiceContext(TableEndpoint, Credentials);
+            var subscriptionEntities = subscriptionContext.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
 
             subscribedChannels = new SubscribedChannels();
 
@@ -638,15 +638,15 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
 
         public override Int32 GetClientCount(string domainKey)
         {
-            var ctx1 = new ClientServiceContext(TableEndpoint, Credentials);
-            var clientEntities = ctx1.Select(x => x.PartitionKey == Encoder.Encode(domainKey));
+            var clientContext = new ClientServiceContext(TableEndpoint, Credentials);
+            var clientEntities = clientContext.Select(x => x.PartitionKey == Encoder.Encode(domainKey));
             return clientEntities.Count;
         }
 
         public override Int32 GetSubscribedClientCount(String channel, string domainKey)
         {
-            var ctx1 = new SubscriptionServiceContext(TableEndpoint, Credentials);
-            var subscriptionEntities = ctx1.Select(x => x.PartitionKey == Encoder.Encode(domainKey) && x.Channel == channel);
+            var subscriptionContext = new SubscriptionServiceContext(TableEndpoint, Credentials);
+            var subscriptionEntities = subscriptionContext.Select(x => x.PartitionKey == Encoder.Encode(domainKey) && x.Channel == channel);
             return subscriptionEntities.Count;
         }
 
@@ -670,11 +670,11 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
             var subscriptionEntities = ctx.Select(x => x.PartitionKey == Encoder.Encode(domainKey) && x.Channel == channel);
             var subscribedClients = new List<SubscribedClient>();
 
-            var ctx2 = new BindingServiceContext(TableEndpoint, Credentials);
+            var bindingContext = new BindingServiceContext(TableEndpoint, Credentials);
 
             foreach (var subscriptionEntity in subscriptionEntities)
             {
-                var bindingEntities = ctx2.Select(x => x.PartitionKey == Encoder.Encode(domainKey) && x.ClientId == subscriptionEntity.ClientId);
+                var bindingEntities = bindingContext.Select(x => x.PartitionKey == Encoder.Encode(domainKey) && x.ClientId == subscriptionEntity.ClientId);
                 var boundRecords = new BoundRecords();
 
                 foreach (var bindingEntity in bindingEntities)
@@ -695,8 +695,8 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
             // An unknown client yields an empty set, not null.
             if (clientEntity == null) { return new SubscribedChannels(); }
 
-            var ctx2 = new SubscriptionServiceContext(TableEndpoint, Credentials);
-            var subscriptionEntities = ctx2.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
+            var subscriptionContext = new SubscriptionServiceContext(TableEndpoint, Credentials);
+            var subscriptionEntities = subscriptionContext.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
 
             return new SubscribedChannels(subscriptionEntities.ConvertAll(x => x.Channel));
         }
@@ -709,8 +709,8 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
             var boundRecords = new BoundRecords();
             if (clientEntity == null) { return boundRecords; }
 
-            var ctx2 = new BindingServiceContext(TableEndpoint, Credentials);
-            var bindingEntities = ctx2.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
+            var bindingContext = new BindingServiceContext(TableEndpoint, Credentials);
+            var bindingEntities = bindingContext.Select(x => x.PartitionKey == Encoder.Encode(clientIdentity.DomainKey) && x.ClientId == clientIdentity.ClientId);
 
             foreach (var bindingEntity in bindingEntities)
             {
@@ -731,15 +731,15 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
         /// </summary>
         private static String[] SplitClientIds(String joinedClientIds)
         {
-            var num = joinedClientIds.Length / ClientIdLength;
-            var array = new String[num];
+            var count = joinedClientIds.Length / ClientIdLength;
+            var clientIds = new String[count];
 
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < count; i++)
             {
-                array[i] = joinedClientIds.Substring(i * ClientIdLength, ClientIdLength);
+                clientIds[i] = joinedClientIds.Substring(i * ClientIdLength, ClientIdLength);
             }
 
-            return array;
+            return clientIds;
         }
 
         /// <summary>
@@ -749,7 +749,7 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
         /// </summary>
         private static String[] JoinClientIds(List<String> clientIds)
         {
-            var array = new String[(clientIds.Count + ClientIdsMaxCount - 1) / ClientIdsMaxCount];
+            var joinedClientIds = new String[(clientIds.Count + ClientIdsMaxCount - 1) / ClientIdsMaxCount];
             var sb = default(StringBuilder);
 
             for (int i = 0; i < clientIds.Count; i++)
@@ -767,11 +767,11 @@ namespace VALMEBEX.WebSync.Server.Providers.Stateless
                 // Stores the chunk when it is full or when the last id is reached.
                 if (i == clientIds.Count - 1 || i % ClientIdsMaxCount == ClientIdsMaxCount - 1)
                 {
-                    array[i / ClientIdsMaxCount] = sb.ToString();
+                    joinedClientIds[i / ClientIdsMaxCount] = sb.ToString();
                 }
             }
 
-            return array;
+            return joinedClientIds;
         }
         #endregion
     }
