@@ -108,12 +108,12 @@ namespace VALMEBEX.WebSync.Server
             if (settings.AllKeys.Contains("tcpPorts"))
             {
                 tcpPorts = settings["tcpPorts"];
-                Logger.Log.InfoFormat("Mesh provider using TCP ports {0}.", tcpPorts.ToString());
+                Logger.Log.InfoFormat("Mesh provider using TCP ports {0}.", tcpPorts);
             }
             else
             {
                 tcpPorts = "7078,7079";
-                Logger.Log.InfoFormat("Mesh provider using default TCP ports {0}.", tcpPorts.ToString());
+                Logger.Log.InfoFormat("Mesh provider using default TCP ports {0}.", tcpPorts);
             }
 
             try
@@ -889,7 +889,7 @@ namespace VALMEBEX.WebSync.Server
         {
             MeshAnnounce announce = CreateAnnounce();
             Logger.Log.InfoFormat("Mesh provider sending broadcast for TCP endpoint {0}:{1}.", announce.Address.ToString(), announce.TcpPort.ToString());
-            UdpServer.SendMulticast(MeshAnnounce.ToBytes(CreateAnnounce()));
+            UdpServer.SendMulticast(MeshAnnounce.ToBytes(announce));
         }
 
         /// <summary>

@@ -1382,7 +1382,7 @@ namespace VALMEBEX.WebSync.Server
 				suppressRequest = callback.Invoke(context, sessionAccessLevel);
 			}
 			// The request is completed asynchronously here, even though no work was done.
-			if (suppressRequest == true)
+			if (suppressRequest)
 			{
 				var result = new AsyncResult(context, cb, extraData);
 				result.SetCompleted(false);

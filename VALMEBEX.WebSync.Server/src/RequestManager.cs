@@ -587,11 +587,11 @@ namespace VALMEBEX.WebSync.Server
 
 			if ( response == null )
 			{
-				bool? acknowledge = ( bool? )request.Acknowledgement;
+				bool? acknowledge = request.Acknowledgement;
 
 				// ==== If client timed-out last time...
 
-				if ( !acknowledge == true && acknowledge != null )
+				if ( acknowledge == false )
 					Provider._ReaddPickedUpMessages( request.ClientId.Value, domainKey );
 				else
 					Provider._RemovePickedUpMessages( request.ClientId.Value, domainKey );
@@ -903,7 +903,7 @@ namespace VALMEBEX.WebSync.Server
 
 			// ==== Raise AfterDisconnect event
 
-			Message response = MessageUtility.BuildDisconnectResponse( message.ClientId, true, null, message.Extensions, null, new DateTime?( DateTime.UtcNow ) );
+			Message response = MessageUtility.BuildDisconnectResponse( message.ClientId, true, null, message.Extensions, null, DateTime.UtcNow );
 			FireEvent( EventType.AfterDisconnect, args, new[] { response } );
 		}
 
@@ -964,7 +964,7 @@ namespace VALMEBEX.WebSync.Server
 
 			// ========
 			
-			return MessageUtility.BuildSuccessfulHandshakeResponse( clientId, sessionId, connectionTypes.ToArray(), BayeuxVersion, args.Message.Extensions, args.Message.Id, null, ReconnectInterval, args.Message.Timestamp );
+			return MessageUtility.BuildSuccessfulHandshakeResponse( clientId, sessionId, connectionTypes, BayeuxVersion, args.Message.Extensions, args.Message.Id, null, ReconnectInterval, args.Message.Timestamp );
 		}
 
 		private Message Disconnect( EventSource eventSource, State state, ref Message request, ref Guid domainKey )

@@ -155,7 +155,7 @@ namespace VALMEBEX.WebSync.Server
                                         {
                                             foreach (var request in requests)
                                             {
-                                                if (request.DisableBinary is bool && (bool)request.DisableBinary)
+                                                if (request.DisableBinary == true)
                                                 {
                                                     disableBinary = true;
                                                     break;
@@ -167,7 +167,7 @@ namespace VALMEBEX.WebSync.Server
                                         {
                                             foreach (var response in responses)
                                             {
-                                                if (response.DisableBinary is bool && (bool)response.DisableBinary 
+                                                if (response.DisableBinary == true
                                                     || !response.IsBinary)
                                                 {
                                                     disableBinary = true;
