@@ -9,7 +9,7 @@ using Record = VALMEBEX.WebSync.Record;
 namespace LobbyCentral.Tests
 {
     /// <summary>
-    /// The rules of the message model that every job rests on.
+    /// The rules of the message model that every request rests on.
     /// </summary>
     public class CoreModelTests
     {

@@ -9,11 +9,11 @@ using Record = VALMEBEX.WebSync.Record;
 namespace LobbyCentral.Tests
 {
     /// <summary>
-    /// The jobs of the started site, each through RequestHandler.
+    /// The requests the started site answers, each through RequestHandler.
     /// </summary>
-    public class SiteJobTests
+    public class SiteRequestTests
     {
-        public SiteJobTests()
+        public SiteRequestTests()
         {
             Site.Start();
         }
