@@ -8,11 +8,12 @@ root=$(cd "$(dirname "$0")" && pwd)
 host=${HOST:-127.0.0.1}
 port=${PORT:-8080}
 fcgi_port=${FCGI_PORT:-9000}
-site=$(cd "${SITE_DIR:-$root/LobbyCentral.Online.Server}" && pwd)
+project=$root/LobbyCentral.Online.Server
+site=$(cd "${SITE_DIR:-$project}" && pwd)
 
-dotnet build "$root/LobbyCentral.Online.Server/LobbyCentral.Online.Server.csproj" -nologo -v q >&2
-if [ "$site" != "$root/LobbyCentral.Online.Server" ]; then
-  mkdir -p "$site/bin" && cp "$root/LobbyCentral.Online.Server/bin/"*.dll "$site/bin/"
+dotnet build "$project/LobbyCentral.Online.Server.csproj" -nologo -v q >&2
+if [ "$site" != "$project" ]; then
+  mkdir -p "$site/bin" && cp "$project/bin/"*.dll "$site/bin/"
 fi
 
 run=$(mktemp -d)
